@@ -141,7 +141,7 @@ namespace LANNOLOR.Services.Provider.ODBC.Tests
 		[Fact]
 		public void ReadODBCFileWithUnknownDSNSaysDriverIsInvalid()
 		{
-			var repository = new ODBCDataRepository(MakeNetwork());
+			var repository = new ODBCDataRepository(Path.Combine(_folder, "network.db"));
 
 			var e = Assert.Throws<Exception>(() => repository.ReadODBCFile(ReadConfig("DSN=NoSuchSource")));
 			Assert.StartsWith("ODBC driver is invalid", e.Message);
