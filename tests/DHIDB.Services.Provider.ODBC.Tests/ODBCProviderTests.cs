@@ -209,6 +209,30 @@ namespace LANNOLOR.Services.Provider.ODBC.Tests
 			var copy = new ODBCDataRepository(fileName);
 			copy.ReadODBCFile(ReadConfig());
 			Assert.Equal(Rows(new object[] { "L1", 99.0 }, new object[] { "L2", 10.0 }), copy.GetData("Link"));
+			Assert.ThrowsAny<Exception>(() => repository.Update(new Table("Pump")));
+		}
+
+		[Fact]
+		public void NamesWithSpacesAreWrittenReadAndUpdatedWithTheirSeparators()
+		{
+			var config = ReadConfig(SQLiteDriver, "[Table]\n Name = 'Weir Data'\n [Fields]\n  Field = 'Crest Level', 'Level'\n EndSect\nEndSect");
+			var weir = new Table("Weir Data");
+			weir.Columns.Add(new Column("Crest Level", typeof(double)));
+			weir.Data.Add(new List<object> { 2.5 });
+			var source = new ODBCDataRepository(Path.Combine(_folder, "unused.db"));
+			source.Add(weir);
+			var target = Path.Combine(_folder, "target.db");
+			Assert.True(source.WriteODBCFile(config, target));
+
+			var copy = new ODBCDataRepository(target);
+			Assert.True(copy.ReadODBCFile(config));
+			Assert.Equal(Rows(new object[] { 2.5 }), copy.GetData("Weir Data"));
+
+			weir.Data[0][0] = 3.5;
+			copy.Update(weir);
+			var updated = new ODBCDataRepository(target);
+			updated.ReadODBCFile(config);
+			Assert.Equal(Rows(new object[] { 3.5 }), updated.GetData("Weir Data"));
 		}
 	}
 }

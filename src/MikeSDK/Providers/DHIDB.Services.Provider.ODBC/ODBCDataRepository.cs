@@ -58,7 +58,7 @@ namespace LANNOLOR.Services.Provider.ODBC
 						// field list
 						string flist = "";
 						foreach (FieldImportRule fieldRule in tableRule.FieldRules)
-							flist += fieldRule.SourceFieldName + ",";
+							flist += config.FieldSeparatorL + fieldRule.SourceFieldName + config.FieldSeparatorR + ",";
 						flist = flist == "" ? "*" : flist.TrimEnd(",".ToCharArray());
 
 						// execute query
@@ -183,7 +183,7 @@ namespace LANNOLOR.Services.Provider.ODBC
 							{
 								flist += config.FieldSeparatorL + column.ColumnName + config.FieldSeparatorR + ",";
 								qlist += "?,";
-								command.CommandText += column.ColumnName + " " + GetDbTypeText(column.DataType) + ",";
+								command.CommandText += config.FieldSeparatorL + column.ColumnName + config.FieldSeparatorR + " " + GetDbTypeText(column.DataType) + ",";
 							}
 
 							command.CommandText = command.CommandText.TrimEnd(",".ToCharArray());
@@ -198,7 +198,7 @@ namespace LANNOLOR.Services.Provider.ODBC
 						}
 
 						// insert data
-						var insertQuery = "INSERT INTO " + dataTable.TableName + "(" + flist + ") VALUES(" + qlist + ")";
+						var insertQuery = "INSERT INTO " + config.TableSeparatorL + dataTable.TableName + config.TableSeparatorR + "(" + flist + ") VALUES(" + qlist + ")";
 						foreach (DataRow dataRecord in dataTable.Rows)
 						{
 							using (var command = conn.CreateCommand())
@@ -293,6 +293,8 @@ namespace LANNOLOR.Services.Provider.ODBC
 					{
 					}
 
+					Remove(entity.Id);
+					Add(entity);
 					DataTable dataTable = _odbcDataset.Tables[entity.Id];
 
 					string flist = "";
@@ -316,7 +318,7 @@ namespace LANNOLOR.Services.Provider.ODBC
 						{
 							flist += _config.FieldSeparatorL + column.ColumnName + _config.FieldSeparatorR + ",";
 							qlist += "?,";
-							command.CommandText += column.ColumnName + " " + GetDbTypeText(column.DataType) + ",";
+							command.CommandText += _config.FieldSeparatorL + column.ColumnName + _config.FieldSeparatorR + " " + GetDbTypeText(column.DataType) + ",";
 						}
 
 						command.CommandText = command.CommandText.TrimEnd(",".ToCharArray());
@@ -331,7 +333,7 @@ namespace LANNOLOR.Services.Provider.ODBC
 					}
 
 					// insert data
-					var insertQuery = "INSERT INTO " + dataTable.TableName + "(" + flist + ") VALUES(" + qlist + ")";
+					var insertQuery = "INSERT INTO " + _config.TableSeparatorL + dataTable.TableName + _config.TableSeparatorR + "(" + flist + ") VALUES(" + qlist + ")";
 					foreach (DataRow dataRecord in dataTable.Rows)
 					{
 						using (var command = conn.CreateCommand())
@@ -356,6 +358,7 @@ namespace LANNOLOR.Services.Provider.ODBC
 			}
 			catch
 			{
+				throw;
 			}
 		}
 
