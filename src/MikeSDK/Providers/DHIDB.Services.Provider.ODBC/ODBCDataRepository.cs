@@ -366,16 +366,16 @@ namespace LANNOLOR.Services.Provider.ODBC
 		{
 			var table = new Table(id);
 			var dataTable = _odbcDataset.Tables[id];
-			foreach (var column in dataTable.Columns)
+			foreach (DataColumn column in dataTable.Columns)
 			{
-				table.Columns.Add(new Column(((DataColumn)column).ColumnName, ((DataColumn)column).DataType));
+				table.Columns.Add(new Column(column.ColumnName, column.DataType));
 			}
-			foreach (var dataRecord in dataTable.Rows)
+			foreach (DataRow dataRecord in dataTable.Rows)
 			{
 				var dataEntity = new List<object>();
 				for (int i = 0; i < dataTable.Columns.Count; i++)
 				{
-					dataEntity.Add((((DataRow)dataRecord)[i]));
+					dataEntity.Add(dataRecord[i]);
 				}
 				table.Data.Add(dataEntity);
 			}
