@@ -384,13 +384,13 @@ namespace LANNOLOR.Services.Provider.ODBC
 
 		public override IEnumerable<Table> GetAll()
 		{
-			var table = new List<Table>();
+			var tables = new List<Table>();
 			foreach (DataTable t in _odbcDataset.Tables)
 			{
-				table.Add(GetTable(t.TableName));
+				tables.Add(GetTable(t.TableName));
 			}
 
-			return table;
+			return tables;
 		}
 
 		#endregion
