@@ -25,8 +25,7 @@ namespace LANNOLOR.Services.Provider.ODBC
 
 		public void AddFieldRule(string sourceFieldName, string targetFieldName)
 		{
-			var fieldRule=new FieldImportRule(sourceFieldName,targetFieldName);
-			_fieldRules.Add(fieldRule );
+			_fieldRules.Add(new FieldImportRule(sourceFieldName, targetFieldName));
 		}
 	}
 }
